@@ -89,7 +89,7 @@ namespace TABService
                 p.StartInfo.FileName = "TabService.exe";
                 // This relies on ParseCmdLine's Setup branch reading args[1] as the port, so the
                 // elevated copy uses the same port as this one.
-                p.StartInfo.Arguments = "setup " + (cmdLineParams["port"] != null ? cmdLineParams["port"].Value : "");
+                p.StartInfo.Arguments = "setup " + ClientTestOrchestration.Port;
                 p.StartInfo.Verb = "runas";
                 p.Start();
                 p.WaitForExit();
@@ -227,7 +227,7 @@ namespace TABService
                 // Only the text before the first '=' is the key. Each key is accepted bare or
                 // prefixed with '-' or '/', in any case. For example, "/Browser=ie,chrome" gives
                 // browser = "ie,chrome".
-                string[] pair = keyValue.Split(charSep);
+                string[] pair = keyValue.Split(charSep, 2);
                 switch (pair[0].ToLower())
                 {
                     case "config":
@@ -339,6 +339,11 @@ namespace TABService
                     case "/port":
                         cmdLine.Add(new KeyValueConfigurationElement("port", pair[1]));
                         break;
+                    case "verbose":
+                    case "-verbose":
+                    case "/verbose":
+                        cmdLine.Add(new KeyValueConfigurationElement("verbose", pair[1]));
+                        break;
                     // Help prints usage and parsing continues. It does not end the run.
                     case "help": case "-help": case "--help": case "/help": case "/?": case "-?": // Print Usage
                         PrintUsage(null);
@@ -409,7 +414,8 @@ namespace TABService
                 ClientTestOrchestration.ServerUrl = settings["ServerName"].Value;
                 // Tests are separated by ';' and empty entries are dropped. For example, "a;;b;"
                 // gives the two tests "a" and "b".
-                ClientTestOrchestration.TabTests = settings["Tests"].Value.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
+                if (settings["Tests"] != null)
+                    ClientTestOrchestration.TabTests = settings["Tests"].Value.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
 
                 // In TabLauncher mode, an empty browser list is filled with IE, FireFox and Chrome
                 // inside SetBrowsers.
@@ -764,7 +770,7 @@ namespace TABService
                     File.Copy(currentDir + @"\microsoft.sharepoint.client.runtime.dll", tempDir + @"\microsoft.sharepoint.client.runtime.dll", true);
                     File.SetAttributes(tempDir + @"\microsoft.sharepoint.client.runtime.dll", FileAttributes.Normal);
 
-                    Console.WriteLine("Executable files copied to: " + currentDir);
+                    Console.WriteLine("Executable files copied to: " + tempDir);
                 }
                 catch (Exception e)
                 {
@@ -792,9 +798,9 @@ namespace TABService
                 for (int i = 0; i < ch.Length; i++)
                 {
                     p.StartInfo.Password.AppendChar(ch[i]);
-                    p.StartInfo.WorkingDirectory = tempDir;
-                    p.StartInfo.Domain = ClientTestOrchestration.Domain;
                 }
+                p.StartInfo.WorkingDirectory = tempDir;
+                p.StartInfo.Domain = ClientTestOrchestration.Domain;
                 p.Start();
                 p.WaitForExit();
             }
@@ -958,7 +964,7 @@ namespace TABService
             Console.Error.WriteLine("     -servername=<text to pass to the firefox NTLM exception list>");
             Console.Error.WriteLine("     -timeoutinminutes=<after timeoutInMinutes minutes, current running tab service will be aborted and opened browsers will be closed>");
             Console.Error.WriteLine("     -allowinsecurecontent=<do not show page of displaying insecure content warnings>");
-            Console.Error.WriteLine("     -psproduct=<name of Product Studio database for bug handling>");
+            Console.Error.WriteLine("     -psproductname=<name of Product Studio database for bug handling>");
             Console.Error.WriteLine("     -pstreepath=<path for Product Studio bug handling>");
             Console.Error.WriteLine("     -flavor=[x86 | x64]. Forces load of the IE version given");
             Console.Error.WriteLine("     -addtargetdir=<directory> to specify additional TAB target directory");
