@@ -54,6 +54,9 @@ namespace TABService
             // TabLauncher and TabClient mode this returns null, so only the config file drives
             // validation.
             KeyValueConfigurationCollection cmdLineParams = ParseCmdLine(args, ref settings);
+            // In Normal mode null means an unknown key, which is bad input like a bad value.
+            if (cmdLineParams == null && mode == Mode.Normal)
+                return -1;
             // Settings are applied first and command-line values override them. A parse or
             // validation error is already printed to stderr, so the only thing left here is the
             // exit code.
@@ -119,7 +122,7 @@ namespace TABService
 
         /// <summary>
         /// Starts a one-shot timer when "timeoutinminutes" was given. With no value, the run has no
-        /// time limit. A non-integer value prints usage but does not stop the run.
+        /// time limit. A value that is not a positive integer prints usage but does not stop the run.
         /// </summary>
         private static void setTabServiceTimeout(KeyValueConfigurationCollection cmdLineParams)
         {
@@ -128,9 +131,10 @@ namespace TABService
                 if (cmdLineParams["timeoutinminutes"] != null)
                 {
                     int timeoutMinutes;
-                    if (!int.TryParse(cmdLineParams["timeoutinminutes"].Value, out timeoutMinutes))
+                    // The timer takes no interval of zero or less.
+                    if (!int.TryParse(cmdLineParams["timeoutinminutes"].Value, out timeoutMinutes) || timeoutMinutes <= 0)
                     {
-                        PrintUsage("Invalid value for 'timeoutinminutes' specified: " + cmdLineParams["timeoutinminutes"].Value + ". Must be integer.");
+                        PrintUsage("Invalid value for 'timeoutinminutes' specified: " + cmdLineParams["timeoutinminutes"].Value + ". Must be a positive integer.");
                         return;
                     }
 
@@ -357,8 +361,7 @@ namespace TABService
                         }
                         break;
                     default:
-                        // An unknown key stops parsing. The null result makes ValidateInput skip
-                        // every command-line override.
+                        // An unknown key stops parsing, and the null result makes Main exit with -1.
                         PrintUsage("Unknown command line parameter: " + pair[0]);
                         return null;
                 }
@@ -731,14 +734,26 @@ namespace TABService
 
         /// <summary>
         /// Runs giveaccess.exe from a temporary folder under the pkmacct account to request site
-        /// access. The folder is set up and filled only when it does not already exist. It is
-        /// always deleted at the end, even when the request fails.
+        /// access. A folder that is already there is removed first, so the folder is always set up
+        /// and filled by this run. It is always deleted at the end, even when the request fails.
         /// </summary>
         private static void GrantAccess(string spserver, string alias, string email)
         {
             Process p = new Process();
             string tempDir = @"c:\tab_pkmacc";
             DirectoryInfo dinfo = null;
+            // A folder that is already there may have been made by another user, or left half
+            // filled by a failed copy, so its files are not run.
+            try
+            {
+                if (Directory.Exists(tempDir))
+                    Directory.Delete(tempDir, true);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("Couldn't create temp directory: " + e.Message);
+                return;
+            }
             if (!Directory.Exists(tempDir))
             {
                 try

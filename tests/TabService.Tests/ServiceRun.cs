@@ -22,6 +22,12 @@ namespace TABService.Tests
 
         /// <summary>The checkout's top folder.</summary>
         public static readonly String Root = FindRoot();
+        /// <summary>
+        /// The program's output folder, where a run starts: the tests' own is bin/&lt;configuration&gt;/net48,
+        /// and the program's is the same under src.
+        /// </summary>
+        public static readonly String Folder = Path.Combine(Root, "src", "bin",
+            new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48");
 
         private readonly Process process = new Process();
         private readonly StringBuilder output = new StringBuilder();
@@ -32,12 +38,10 @@ namespace TABService.Tests
         /// </summary>
         public ServiceRun(String arguments, String netshState = null)
         {
-            // The tests' own folder is bin/<configuration>/net48; the program's is the same under src.
-            String configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
             ProcessStartInfo startInfo = process.StartInfo;
             startInfo.FileName = "mono";
             startInfo.Arguments = "TabService.exe " + arguments;
-            startInfo.WorkingDirectory = Path.Combine(Root, "src", "bin", configuration, "net48");
+            startInfo.WorkingDirectory = Folder;
             startInfo.UseShellExecute = false;
             startInfo.RedirectStandardOutput = true;
             startInfo.RedirectStandardError = true;

@@ -43,5 +43,34 @@ namespace TABService.Tests
             }
             Assert.Contains("urlacl https://localhost:8108/", File.ReadAllText(state));
         }
+
+        /// <summary>
+        /// -access=grant runs giveaccess.exe only from the folder it has just made and filled, not
+        /// from one that was already there.
+        /// </summary>
+        [Fact]
+        public void GrantAccessDoesNotUseAFolderThatWasAlreadyThere()
+        {
+            // Windows' fixed folder; here the same name stands in the output folder.
+            String folder = Path.Combine(ServiceRun.Folder, @"c:\tab_pkmacc");
+            Directory.CreateDirectory(folder);
+            try
+            {
+                ServiceRun run = new ServiceRun("-port=8112 -access=grant -username=tester -password=secret -idomain=sites.example");
+                ServiceRun.Get(8112, "/settings");
+                ServiceRun.Post(8112, "/done");
+
+                Assert.Equal(0, run.Exit());
+                String output = run.Output;
+                int copied = output.IndexOf("Executable files copied to: ");
+                int request = output.IndexOf("Access request: ");
+                Assert.True(request < 0 || (copied >= 0 && copied < request), output);
+            }
+            finally
+            {
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder, true);
+            }
+        }
     }
 }
