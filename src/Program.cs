@@ -223,15 +223,12 @@ namespace TABService
             }
 
             //Normal Pattern
-            String sep = "=";
-            char[] charSep = sep.ToCharArray();
-
             foreach (string keyValue in args)
             {
                 // Only the text before the first '=' is the key. Each key is accepted bare or
                 // prefixed with '-' or '/', in any case. For example, "/Browser=ie,chrome" gives
                 // browser = "ie,chrome".
-                string[] pair = keyValue.Split(charSep, 2);
+                string[] pair = keyValue.Split(new char[] { '=' }, 2);
                 switch (pair[0].ToLower())
                 {
                     case "config":
